@@ -1,0 +1,9 @@
+namespace ElveRo.CALLAREL.Utils.Comm.ReverseServer
+{
+    using System.Resources;
+
+    /// <summary>
+    /// Signature of IChannel.StateChanged: the channel and a ChannelState.
+    /// </summary>
+    public delegate void ChannelStateChangedHandler(IChannel sender, ChannelState args);
+}

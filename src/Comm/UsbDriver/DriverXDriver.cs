@@ -1,0 +1,44 @@
+using System;
+
+namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
+{
+	public class DriverXDriver : AbstractDriver
+	{
+		private const uint LANVEREX_KEY0 = 0x00000000u; // placeholder: library key
+		private const uint LANVEREX_KEY1 = 0x00000000u; // placeholder: library key
+		
+		private static readonly Object staticLock = new Object ();
+		private static DriverXWrapper wrapper;
+		
+		/*
+		 * Initializes the driver dll on first use. This needs to be done only once in a program.
+		 */
+		protected override INativeWrapper GetNativeWrapper ()
+		{
+			bool connected;		
+		
+			// The static lock means concurrent first calls from any instance load the library only
+			// once.
+			lock(staticLock) 
+			{
+				if( wrapper == null )
+				{
+					try
+					{
+		  				wrapper = new DriverXWrapper();
+						connected = wrapper.InitializeLibrary(LANVEREX_KEY0, LANVEREX_KEY1, IntPtr.Zero);
+		   				if( !connected )
+		   					throw new Exception("Error initializing DriverX USB library.");
+					}
+					catch(Exception e)
+					{
+						// Any failure, including a false result from InitializeLibrary, surfaces
+						// as UsbDriverException with the cause as the inner exception.
+						throw new UsbDriverException("Error loading DriverX USB library.", e);
+					}
+				}
+				return wrapper;
+			}
+		}		
+	} 
+}

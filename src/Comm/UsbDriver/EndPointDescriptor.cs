@@ -1,0 +1,15 @@
+namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
+{
+    /// <summary>
+    /// Field order follows the USB endpoint descriptor, marshalled sequentially.
+    /// </summary>
+    struct EndPointDescriptor
+    {
+        public byte bLength;
+        public byte bDescriptorType;
+        public byte bEndpointAddress;
+        public byte bmAttributes;
+        public byte wMaxPacketSize;
+        public byte bInterval;
+    }
+}

@@ -1,0 +1,3 @@
+namespace ElveRo.CALLAREL.Utils.Data.Json
+{
+}
