@@ -434,7 +434,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient
 
         private void HandleErrorSendingRequestLine(Exception exception)
         {
-            StopReceiveTimeoutTimer();
+            StopSendTimeoutTimer();
             CloseStreams();
             string msg = "Error sending request line (" + exception.Message + ").";
             // A synchronous failure is rethrown to the caller of BeginGetResponse rather than
@@ -569,6 +569,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient
             bool allSent;
             lock (syncRoot)
             {
+                StopSendTimeoutTimer();
                 if (outerException != null)
                     HandleSendRequestError("Error sending request body.", outerException);
                 // Equality holds because each chunk is capped at the remaining length; a short

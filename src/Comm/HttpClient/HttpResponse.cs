@@ -269,10 +269,9 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient {
                     break;
                 }
 
-                // Continuation line. Because && binds tighter than ||, a tab-led line with no
-                // previous name falls through to the colon check instead of the missing-name error
-                // below.
-                if (line[0] == ' ' || line[0] == '\t' && lastHeaderFooterName != null) {
+                // Continuation line, led by a space or a tab. With no previous name it is the
+                // missing-name error below.
+                if (line[0] == ' ' || line[0] == '\t') {
                     if (lastHeaderFooterName == null) {
                         HandleErrorUnLocked(new ProtocolViolationException("Invalid header/footer line. Missing header name."));
                         break;

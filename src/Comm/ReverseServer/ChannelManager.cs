@@ -132,6 +132,8 @@ namespace ElveRo.CALLAREL.Utils.Comm.ReverseServer
 				c.Close();
 			foreach(IChannel c in readyChannels.ToArray())
 				c.Close();
+			lock(locker)
+				remoteUnits.Clear();
 		}
 
 		public bool AddRemoteUnit(IRemoteUnit unit)
@@ -255,6 +257,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.ReverseServer
 						{
 							Log(LogMessageType.Debug, "Channel '#{0}' did not pass validator. Closing..", channel.ID);
 							channel.Close();
+							return; // ------------------------------------------------- EARLY EXIT
 						}
 						
 						// The first unit whose matcher accepts the channel wins. Otherwise the

@@ -25,10 +25,13 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
 				{
 					try
 					{
-		  				wrapper = new DriverXWrapper();
-						connected = wrapper.InitializeLibrary(LANVEREX_KEY0, LANVEREX_KEY1, IntPtr.Zero);
+						// The wrapper is kept only once initialization succeeded, so a failed
+						// first call is tried again, key check included, on the next one.
+		  				DriverXWrapper newWrapper = new DriverXWrapper();
+						connected = newWrapper.InitializeLibrary(LANVEREX_KEY0, LANVEREX_KEY1, IntPtr.Zero);
 		   				if( !connected )
 		   					throw new Exception("Error initializing DriverX USB library.");
+						wrapper = newWrapper;
 					}
 					catch(Exception e)
 					{

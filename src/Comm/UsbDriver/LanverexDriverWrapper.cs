@@ -14,10 +14,10 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
     public class LanverexDriverWrapper : INativeWrapper
     {    
         /// <summary>
-        /// This one entry names the DLL as ScommUSB.dll while the rest use SCommUSB.dll; Windows
-        /// file names are case-insensitive, so they load the same file.
+        /// Named SCommUSB.dll like every other entry, as file names are case-sensitive on some
+        /// systems.
         /// </summary>
-        [DllImport("ScommUSB.dll", EntryPoint = "UsbDeleteDevice")]
+        [DllImport("SCommUSB.dll", EntryPoint = "UsbDeleteDevice")]
         private static extern void UsbDeleteDevice(IntPtr device);
 
         /// <summary>

@@ -38,11 +38,12 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
                 {
                     try
                     {
-                        // The wrapper is stored before initialization, so if initialization fails
-                        // the field is not null and later calls return it without retrying.
-                        wrapper = new LanverexDriverWrapper();
-                        var initSucceeded = wrapper.InitializeLibrary(LANVEREX_KEY0, LANVEREX_KEY1, IntPtr.Zero);
+                        // The wrapper is kept only once initialization succeeded, so after a
+                        // failure later calls try again instead of skipping the key check.
+                        var newWrapper = new LanverexDriverWrapper();
+                        var initSucceeded = newWrapper.InitializeLibrary(LANVEREX_KEY0, LANVEREX_KEY1, IntPtr.Zero);
                         if (!initSucceeded) throw new Exception("Error initializing SCommUSB library.");
+                        wrapper = newWrapper;
                     }
                     catch (Exception ex)
                     {

@@ -88,10 +88,9 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         /// </summary>
         public override string ToString()
         {
-            // Fields are printed as signed decimals, so ids at or above 0x8000 show as negative
-            // numbers because they are stored as short.
+            // The ids are stored as short, so they are printed as ushort: 0x8000 shows as 32768.
             return string.Format("vid: {0}, pid: {1}, dev: {2}, manu: {3}, prod: {4}, ser: {5}, maxPacket: {6}", 
-                    idVendor, idProduct, bcdDevice, iManufacturer, iProduct, iSerialNumber, bMaxPacketSize0);
+                    (ushort)idVendor, (ushort)idProduct, (ushort)bcdDevice, iManufacturer, iProduct, iSerialNumber, bMaxPacketSize0);
         }
     }
 }

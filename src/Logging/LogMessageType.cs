@@ -1,0 +1,14 @@
+namespace ElveRo.CALLAREL.Utils.Logging
+{
+    /// <summary>
+    /// The kind of a log message.
+    /// </summary>
+    public enum LogMessageType
+    {
+        Trace,
+        Debug,
+        Timing,
+        Warning,
+        Error
+    }
+}
