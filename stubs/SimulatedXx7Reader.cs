@@ -344,7 +344,7 @@ namespace ElveRo.CALLAREL.Utils.Stubs
         public int VendorRead(int device, int requestType, int recipient, int request, int value, int index, ref IntPtr buffer, int cb, int pol) { throw new NotSupportedException(); }
         public bool VendorWrite(IntPtr device, int requestType, int recipient, int request, int value, int index, IntPtr buffer, int cb, IntPtr pol) { throw new NotSupportedException(); }
         public IntPtr GetDeviceHandle(IntPtr device) { throw new NotSupportedException(); }
-        public void GetDeviceNameVB(int device, string name) { throw new NotSupportedException(); }
+        public void GetDeviceNameVB(int device, StringBuilder name) { throw new NotSupportedException(); }
         public int SetIsochPacketSize(int device, int iIndex, int endpoint) { throw new NotSupportedException(); }
         public int CleanupLibrary() { throw new NotSupportedException(); }
         public void AssertionFailure(string fileName, int lineNumber) { throw new NotSupportedException(); }
@@ -352,7 +352,7 @@ namespace ElveRo.CALLAREL.Utils.Stubs
         public int GetNextInterfaceDescriptor(int configDescriptor, int interfaceDescriptor) { throw new NotSupportedException(); }
         public int GetFirstEndpointDescriptor(int interfaceDescriptor) { throw new NotSupportedException(); }
         public void GetVersion(ref int libVersion, ref int driverVersion) { throw new NotSupportedException(); }
-        public int GetFriendlyName(string name, string friendlyName) { throw new NotSupportedException(); }
+        public int GetFriendlyName(string name, StringBuilder friendlyName) { throw new NotSupportedException(); }
 
         #endregion
     }

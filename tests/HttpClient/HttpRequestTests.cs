@@ -148,6 +148,28 @@ namespace ElveRo.CALLAREL.Utils.Tests.HttpClient
         }
 
         [Fact]
+        public void BodyIsSentFromItsCurrentPosition()
+        {
+            using (Peer peer = new Peer())
+            {
+                HttpRequest req = new HttpRequest();
+                req.ServerStream = peer.ClientStream;
+                req.Method = "PUT";
+                req.Body = new MemoryStream(Encoding.ASCII.GetBytes("skip-hello"));
+                req.Body.Position = 5;
+                req.Timeout = 5000;
+                Task<string> server = peer.Answer("HTTP/1.1 200 OK\r\nContent-Length: 0\r\n\r\n", 0);
+
+                IHttpResponse resp = req.GetResponse();
+
+                Assert.True(server.Wait(10000));
+                Assert.Contains("\r\nContent-Length: 5\r\n", server.Result);
+                Assert.EndsWith("\r\n\r\nhello", server.Result);
+                Assert.Equal("200", resp.StatusCode);
+            }
+        }
+
+        [Fact]
         public void BeginGetResponseCallsBackAndEndGetResponseGivesResponse()
         {
             using (Peer peer = new Peer())

@@ -261,7 +261,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient
             try
             {
                 if (contentLen != null)
-                    contentLength = int.Parse(contentLen);
+                    contentLength = long.Parse(contentLen);
             }
             catch
             {
@@ -273,7 +273,8 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient
 
             // A body shorter than the declared length is rejected, while a longer one is allowed;
             // only contentLength bytes are sent, so a 100-byte body with "Content-Length: 40"
-            // sends 40 bytes.
+            // sends 40 bytes. The body is read from its current position, so only the bytes from
+            // there on count.
             if (body != null)
             {
                 if (String.IsNullOrEmpty(contentLen))
@@ -283,7 +284,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient
                     {
                         // Needs a seekable body; a stream that cannot report Length fails here
                         // unless Content-Length is given explicitly.
-                        contentLength = body.Length;
+                        contentLength = body.Length - body.Position;
                     }
                     catch
                     {
@@ -294,7 +295,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient
                 else
                 {
                     // Verity Content-Length integrity
-                    if (contentLength > body.Length)
+                    if (contentLength > body.Length - body.Position)
                         throw new ProtocolViolationException("Content-Length header bigger than available body data.");
                 }
             }

@@ -438,17 +438,17 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient {
         private void RemoveChunkedFromTransferEncoding(string encStr) {
             bool isFirstElement = true;
             string reconstructedEncStr = null;
-            string[] encList = encStr.Split(';');
+            string[] encList = encStr.Split(',');
             foreach (string enc in encList) {
                 string encTrimmed = enc.Trim();
-                if (encTrimmed == "chunked")
+                if (string.Compare(encTrimmed, "chunked", true, CultureInfo.InvariantCulture) == 0)
                     continue;
                 if (isFirstElement) {
                     isFirstElement = false;
                     reconstructedEncStr = encTrimmed;
                     continue;
                 }
-                reconstructedEncStr = reconstructedEncStr + ("; " + encTrimmed);
+                reconstructedEncStr = reconstructedEncStr + (", " + encTrimmed);
             }
             if (reconstructedEncStr == null) headers.Remove("Transfer-Encoding");
             else headers["Transfer-Encoding"] = reconstructedEncStr;
@@ -466,7 +466,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient {
             else {
                 int lfPos = pos;
                 ++lfPos;
-                if (pos > 0 && dataBuffer[pos - 1] == (byte)'\r') --pos;
+                if (pos > nextByteToRead && dataBuffer[pos - 1] == (byte)'\r') --pos;
                 // Bytes are decoded with the system default ANSI code page.
                 string s = encoding.GetString(dataBuffer, nextByteToRead, pos - nextByteToRead);
                 nextByteToRead = lfPos;

@@ -208,7 +208,8 @@ namespace ElveRo.CALLAREL.Utils.Comm.ReverseServer
     
 		public IRemoteUnit[] GetRemoteUnits()
 		{
-			return remoteUnits.ToArray();
+			lock(locker)
+				return remoteUnits.ToArray();
 		}
     
 		#region Timer handling
@@ -251,7 +252,10 @@ namespace ElveRo.CALLAREL.Utils.Comm.ReverseServer
 				case ChannelState.Ready:
 					lock(locker)
 					{
-						initializingChannels.Remove(channel);
+						// Only a channel still in the initializing pool is routed, so a Ready seen
+						// twice (AddChannel's replay racing the channel's own change) counts once.
+						if(!initializingChannels.Remove(channel))
+							return; // ------------------------------------------------- EARLY EXIT
 						
 						if(channelValidator != null && !channelValidator.IsMatch(channel))
 						{

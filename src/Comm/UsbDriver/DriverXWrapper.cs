@@ -2,6 +2,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
 {
     using System;
     using System.Runtime.InteropServices;
+    using System.Text;
 
     /// <summary>
     /// Forwards each INativeWrapper call to DXUSB10.dll with the arguments unchanged and returns
@@ -117,10 +118,10 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         private static extern bool UsbSelectSimpleConfiguration(IntPtr device, int configNum, int interfaceNum, int alternate);
 
         [DllImport("DXUSB10.dll", EntryPoint = "UsbIsochRead")]
-        private static extern int UsbIsochRead(int device, int iIndex, int endpoint, int flags, ref IntPtr buffer, int cb, ref int pcbRet, int pol);
+        private static extern int UsbIsochRead(int device, int iIndex, int endpoint, int flags, IntPtr buffer, int cb, ref int pcbRet, int pol);
 
         [DllImport("DXUSB10.dll", EntryPoint = "UsbIsochWrite")]
-        private static extern int UsbIsochWrite(int device, int iIndex, int endpoint, int flags, ref IntPtr buffer, int cb, int pol);
+        private static extern int UsbIsochWrite(int device, int iIndex, int endpoint, int flags, IntPtr buffer, int cb, int pol);
 
         [DllImport("DXUSB10.dll", EntryPoint = "UsbEnableInterruptMonitoring")]
         private static extern int UsbEnableInterruptMonitoring(int device, int iIndex, int endpoint, int bufferSize);
@@ -129,13 +130,13 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         private static extern int UsbDisableInterruptMonitoring(int device, int iIndex, int endpoint);
 
         [DllImport("DXUSB10.dll", EntryPoint = "UsbReadInterruptData")]
-        private static extern int UsbReadInterruptData(int device, int iIndex, int endpoint, ref IntPtr buffer, int cb, ref Overlapped pol);
+        private static extern int UsbReadInterruptData(int device, int iIndex, int endpoint, IntPtr buffer, int cb, ref Overlapped pol);
 
         [DllImport("DXUSB10.dll", EntryPoint = "UsbGetDeviceOverlapped")]
         private static extern Overlapped UsbGetDeviceOverlapped(IntPtr device, int index);
 
         [DllImport("DXUSB10.dll", EntryPoint = "UsbVendorRead")]
-        private static extern int UsbVendorRead(int device, int requestType, int recipient, int request, int value, int index, ref IntPtr buffer, int cb, int pol);
+        private static extern int UsbVendorRead(int device, int requestType, int recipient, int request, int value, int index, IntPtr buffer, int cb, int pol);
 
         [DllImport("DXUSB10.dll", EntryPoint = "UsbVendorWrite")]
         private static extern bool UsbVendorWrite(IntPtr device, int requestType, int recipient, int request, int value, int index, IntPtr buffer, int cb, IntPtr pol);
@@ -144,7 +145,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         private static extern IntPtr UsbGetDeviceHandle(IntPtr device);
 
         [DllImport("DXUSB10.dll", EntryPoint = "UsbGetDeviceNameVB")]
-        private static extern void UsbGetDeviceNameVB(int device, string name);
+        private static extern void UsbGetDeviceNameVB(int device, StringBuilder name);
 
         [DllImport("DXUSB10.dll", EntryPoint = "UsbSetIsochPacketSize")]
         private static extern int UsbSetIsochPacketSize(int device, int iIndex, int endpoint);
@@ -166,10 +167,11 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         private static extern bool UsbNextDevice(IntPtr iterator);
 
         /// <summary>
-        /// The marshaller turns the returned native string into a managed string.
+        /// The returned native string belongs to the library, so GetDeviceName copies it and
+        /// frees nothing.
         /// </summary>
         [DllImport("DXUSB10.dll", EntryPoint = "UsbGetDeviceName")]
-        private static extern string UsbGetDeviceName(IntPtr iterator);
+        private static extern IntPtr UsbGetDeviceName(IntPtr iterator);
 
         [DllImport("DXUSB10.dll", EntryPoint = "UsbDeleteDeviceIterator")]
         private static extern void UsbDeleteDeviceIterator(IntPtr iterator);
@@ -202,7 +204,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         private static extern void UsbGetVersion(ref int libVersion, ref int driverVersion);
 
         [DllImport("DXUSB10.dll", EntryPoint = "UsbGetFriendlyName")]
-        private static extern int UsbGetFriendlyName(string name, string friendlyName);
+        private static extern int UsbGetFriendlyName(string name, StringBuilder friendlyName);
         #endregion
 
         /// <summary>
@@ -331,17 +333,16 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         }
 
         /// <summary>
-        /// buffer is passed by reference, so the native call receives the address of the caller's
-        /// IntPtr variable rather than its value.
+        /// The native call receives the value of buffer, the address of the caller's memory.
         /// </summary>
         public int IsochRead(int device, int iIndex, int endpoint, int flags, ref System.IntPtr buffer, int cb, ref int pcbRet, int pol)
         {
-            return UsbIsochRead(device, iIndex, endpoint, flags, ref buffer, cb, ref pcbRet, pol);
+            return UsbIsochRead(device, iIndex, endpoint, flags, buffer, cb, ref pcbRet, pol);
         }
 
         public int IsochWrite(int device, int iIndex, int endpoint, int flags, ref System.IntPtr buffer, int cb, int pol)
         {
-            return UsbIsochWrite(device, iIndex, endpoint, flags, ref buffer, cb, pol);
+            return UsbIsochWrite(device, iIndex, endpoint, flags, buffer, cb, pol);
         }
 
         public int EnableInterruptMonitoring(int device, int iIndex, int endpoint, int bufferSize)
@@ -356,7 +357,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
 
         public int ReadInterruptData(int device, int iIndex, int endpoint, ref System.IntPtr buffer, int cb, ref Overlapped pol)
         {
-            return UsbReadInterruptData(device, iIndex, endpoint, ref buffer, cb, ref pol);
+            return UsbReadInterruptData(device, iIndex, endpoint, buffer, cb, ref pol);
         }
 
         public Overlapped GetDeviceOverlapped(System.IntPtr device, int index)
@@ -366,7 +367,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
 
         public int VendorRead(int device, int requestType, int recipient, int request, int value, int index, ref System.IntPtr buffer, int cb, int pol)
         {
-            return UsbVendorRead(device, requestType, recipient, request, value, index, ref buffer, cb, pol);
+            return UsbVendorRead(device, requestType, recipient, request, value, index, buffer, cb, pol);
         }
 
         public bool VendorWrite(System.IntPtr device, int requestType, int recipient, int request, int value, int index, System.IntPtr buffer, int cb, System.IntPtr pol)
@@ -379,7 +380,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
             return UsbGetDeviceHandle(device);
         }
 
-        public void GetDeviceNameVB(int device, string name)
+        public void GetDeviceNameVB(int device, StringBuilder name)
         {
             UsbGetDeviceNameVB(device, name);
         }
@@ -409,7 +410,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
 
         public string GetDeviceName(System.IntPtr iterator)
         {
-            return UsbGetDeviceName(iterator);
+            return Marshal.PtrToStringAnsi(UsbGetDeviceName(iterator));
         }
 
         public void DeleteDeviceIterator(System.IntPtr iterator)
@@ -464,7 +465,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
             UsbGetVersion(ref libVersion, ref driverVersion);
         }
 
-        public int GetFriendlyName(string name, string friendlyName)
+        public int GetFriendlyName(string name, StringBuilder friendlyName)
         {
             return UsbGetFriendlyName(name, friendlyName);
         }

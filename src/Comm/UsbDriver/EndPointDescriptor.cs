@@ -9,7 +9,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         public byte bDescriptorType;
         public byte bEndpointAddress;
         public byte bmAttributes;
-        public byte wMaxPacketSize;
+        public short wMaxPacketSize;
         public byte bInterval;
     }
 }

@@ -1,6 +1,7 @@
 namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
 {
     using System;
+    using System.Text;
 
     /// <summary>
     /// Managed face of the DXUSB10.dll functions, one member per native export, implemented by
@@ -82,7 +83,11 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
 
         IntPtr GetDeviceHandle(IntPtr device);
 
-        void GetDeviceNameVB(int device, string name);
+        /// <summary>
+        /// GetDeviceNameVB and GetFriendlyName write the name into the caller's StringBuilder, up
+        /// to its capacity.
+        /// </summary>
+        void GetDeviceNameVB(int device, StringBuilder name);
 
         int SetIsochPacketSize(int device, int iIndex, int endpoint);
 
@@ -116,6 +121,6 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
 
         void GetVersion(ref int libVersion, ref int driverVersion);
 
-        int GetFriendlyName(string name, string friendlyName);
+        int GetFriendlyName(string name, StringBuilder friendlyName);
     }
 }

@@ -2,6 +2,7 @@
 
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 #endregion
 
@@ -122,11 +123,11 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
 
         [DllImport("SCommUSB.dll", EntryPoint = "UsbIsochRead")]
 	    private static extern int UsbIsochRead(int device, int iIndex, int endpoint, int flags,
-		    ref IntPtr buffer, int cb, ref int pcbRet, int pol);
+		    IntPtr buffer, int cb, ref int pcbRet, int pol);
 
         [DllImport("SCommUSB.dll", EntryPoint = "UsbIsochWrite")]
 	    private static extern int UsbIsochWrite(int device, int iIndex, int endpoint, 
-		    int flags, ref IntPtr buffer, int cb, int pol);
+		    int flags, IntPtr buffer, int cb, int pol);
 
         [DllImport("SCommUSB.dll", EntryPoint = "UsbEnableInterruptMonitoring")]
         private static extern int UsbEnableInterruptMonitoring(int device, int iIndex, 
@@ -138,7 +139,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
 
         [DllImport("SCommUSB.dll", EntryPoint = "UsbReadInterruptData")]
         private static extern int UsbReadInterruptData(int device, int iIndex, int endpoint, 
-					ref IntPtr buffer, int cb, ref Overlapped pol);
+					IntPtr buffer, int cb, ref Overlapped pol);
 
         /// <summary>
         /// The native function returns the Overlapped structure by value.
@@ -150,7 +151,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         [DllImport("SCommUSB.dll", EntryPoint = "UsbVendorRead")]
         private static extern int UsbVendorRead(int device, int requestType, 
 		    int recipient,  int request,  int value, int index,
-		    ref IntPtr buffer, int cb, int pol);
+		    IntPtr buffer, int cb, int pol);
 
         [DllImport("SCommUSB.dll", EntryPoint = "UsbVendorWrite")]
         private static extern bool UsbVendorWrite(IntPtr device, int requestType,
@@ -161,11 +162,10 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         private static extern IntPtr UsbGetDeviceHandle(IntPtr device);
 
         /// <summary>
-        /// A plain string is passed in by value, so text written by the native side does not come
-        /// back to the caller.
+        /// The native side writes the name into the caller's StringBuilder, up to its capacity.
         /// </summary>
         [DllImport("SCommUSB.dll", EntryPoint = "UsbGetDeviceNameVB")]
-        private static extern void UsbGetDeviceNameVB(int device,  string name);
+        private static extern void UsbGetDeviceNameVB(int device,  StringBuilder name);
 
         [DllImport("SCommUSB.dll", EntryPoint = "UsbSetIsochPacketSize")]
         private static extern int UsbSetIsochPacketSize(int device, int iIndex, int endpoint);
@@ -180,10 +180,11 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         private static extern bool UsbNextDevice(IntPtr iterator);
 
         /// <summary>
-        /// The returned native string is marshalled into a managed string.
+        /// The returned native string belongs to the library, so GetDeviceName copies it and
+        /// frees nothing.
         /// </summary>
         [DllImport("SCommUSB.dll", EntryPoint = "UsbGetDeviceName")]
-        private static extern string UsbGetDeviceName(IntPtr iterator);
+        private static extern IntPtr UsbGetDeviceName(IntPtr iterator);
 
         [DllImport("SCommUSB.dll", EntryPoint = "UsbDeleteDeviceIterator")]
         private static extern void UsbDeleteDeviceIterator(IntPtr iterator);
@@ -219,11 +220,10 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         private static extern void UsbGetVersion(ref int libVersion, ref int driverVersion);
 
         /// <summary>
-        /// Both strings are passed in by value, so nothing written to them by the native side comes
-        /// back to the caller.
+        /// name goes in; the native side writes the friendly name into the caller's StringBuilder.
         /// </summary>
         [DllImport("SCommUSB.dll", EntryPoint = "UsbGetFriendlyName")]
-        private static extern int UsbGetFriendlyName(string name, string friendlyName);
+        private static extern int UsbGetFriendlyName(string name, StringBuilder friendlyName);
 
         /// <summary>
         /// <see cref="INativeWrapper.DeleteDevice"/>.
@@ -431,7 +431,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         public int IsochRead(int device, int iIndex, int endpoint, int flags,
 		    ref IntPtr buffer, int cb, ref int pcbRet, int pol)
         {
-            return UsbIsochRead(device, iIndex, endpoint, flags, ref buffer, cb, ref pcbRet, pol);
+            return UsbIsochRead(device, iIndex, endpoint, flags, buffer, cb, ref pcbRet, pol);
         }
 
         /// <summary>
@@ -440,7 +440,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         public int IsochWrite(int device, int iIndex, int endpoint, 
 		    int flags, ref IntPtr buffer, int cb, int pol)
         {
-            return UsbIsochWrite(device, iIndex, endpoint, flags, ref buffer, cb, pol);
+            return UsbIsochWrite(device, iIndex, endpoint, flags, buffer, cb, pol);
         }
 
         /// <summary>
@@ -467,7 +467,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         public int ReadInterruptData(int device, int iIndex, int endpoint, 
 					ref IntPtr buffer, int cb, ref Overlapped pol)
         {
-            return UsbReadInterruptData(device, iIndex, endpoint, ref buffer, cb, ref pol);
+            return UsbReadInterruptData(device, iIndex, endpoint, buffer, cb, ref pol);
         }
 
         /// <summary>
@@ -486,7 +486,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
 		    int recipient,  int request,  int value, int index,
 		    ref IntPtr buffer, int cb, int pol)
         {
-            return UsbVendorRead(device, requestType, recipient, request, value, index, ref buffer, cb, pol);
+            return UsbVendorRead(device, requestType, recipient, request, value, index, buffer, cb, pol);
         }
 
         /// <summary>
@@ -510,10 +510,8 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         /// <summary>
         /// <see cref="INativeWrapper.GetDeviceNameVB"/>
         /// </summary>
-        public void GetDeviceNameVB(int device,  string name)
+        public void GetDeviceNameVB(int device,  StringBuilder name)
         {
-            // name is passed by value, so any name the native side writes is not returned to the
-            // caller.
             UsbGetDeviceNameVB(device, name);
         }
 
@@ -554,7 +552,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         /// </summary>
         public string GetDeviceName(IntPtr iterator)
         {
-            return UsbGetDeviceName(iterator);
+            return Marshal.PtrToStringAnsi(UsbGetDeviceName(iterator));
         }
 
         /// <summary>
@@ -633,7 +631,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         /// <summary>
         /// <see cref="INativeWrapper.GetFriendlyName"/>.
         /// </summary>
-        public int GetFriendlyName(string name, string friendlyName)
+        public int GetFriendlyName(string name, StringBuilder friendlyName)
         {
             return UsbGetFriendlyName(name, friendlyName);
         }

@@ -262,7 +262,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient.PacketStreams {
                 try {
                     Thread.Sleep(DELAY_BEFORE_READING);
                     moreData = dev.BulkRead(0, 0, 0, (uint) nextReadSize);
-                    possiblyMoreBulkData = (readBuf.Length == nextReadSize);
+                    possiblyMoreBulkData = (moreData.Length == MAX_READBUF);
                     Log(LogMessageType.Trace, "xx7Usb: Received > {0} ", new HexFormater(moreData));
                 } catch (Exception e) {
                     Log(LogMessageType.Error, "xx7Usb: Receive failed: {0} ", e.Message);
