@@ -118,7 +118,9 @@ namespace ElveRo.CALLAREL.Utils.Tests.HttpClient
                 req.Method = "post";
                 req.Uri = "/upload";
                 req.Headers["X-Test"] = "1";
-                req.Body = new MemoryStream(Encoding.ASCII.GetBytes(body));
+                // Sent from its position: the prefix before it is neither sent nor counted.
+                req.Body = new MemoryStream(Encoding.ASCII.GetBytes("skip" + body));
+                req.Body.Position = 4;
                 req.Timeout = 20000;
                 // Must cover sending only: the server below answers well after the body is out.
                 req.SendTimeout = 300;
@@ -144,28 +146,6 @@ namespace ElveRo.CALLAREL.Utils.Tests.HttpClient
                 Assert.Equal("Created", resp.Reason);
                 Assert.Equal("yes", resp.Headers["X-Reply"]);
                 Assert.Equal("hello", ReadText(resp.GetNewBodyStream(), 100));
-            }
-        }
-
-        [Fact]
-        public void BodyIsSentFromItsCurrentPosition()
-        {
-            using (Peer peer = new Peer())
-            {
-                HttpRequest req = new HttpRequest();
-                req.ServerStream = peer.ClientStream;
-                req.Method = "PUT";
-                req.Body = new MemoryStream(Encoding.ASCII.GetBytes("skip-hello"));
-                req.Body.Position = 5;
-                req.Timeout = 5000;
-                Task<string> server = peer.Answer("HTTP/1.1 200 OK\r\nContent-Length: 0\r\n\r\n", 0);
-
-                IHttpResponse resp = req.GetResponse();
-
-                Assert.True(server.Wait(10000));
-                Assert.Contains("\r\nContent-Length: 5\r\n", server.Result);
-                Assert.EndsWith("\r\n\r\nhello", server.Result);
-                Assert.Equal("200", resp.StatusCode);
             }
         }
 
