@@ -1,9 +1,7 @@
 namespace ElveRo.CALLAREL.Utils.Comm.ReverseServer
 {
-    using System.Resources;
-
     /// <summary>
     /// Signature of IChannel.StateChanged: the channel and a ChannelState.
     /// </summary>
-    public delegate void ChannelStateChangedHandler(IChannel sender, ChannelState args);
+    public delegate void ChannelStateChangedHandler(IChannel sender, ChannelState state);
 }
