@@ -49,13 +49,13 @@ namespace ElveRo.CALLAREL.Utils.Stubs
             public Queue<byte[]> Response = new Queue<byte[]>();
         }
 
-        public IntPtr NewDeviceIterator(string fileterName)
+        public IntPtr NewDeviceIterator(string filterName)
         {
             lock (syncRoot)
             {
                 IntPtr it = new IntPtr(nextHandle++);
                 // The filter is matched against the friendly name; with none every device is listed.
-                iterators[it] = (String.IsNullOrEmpty(fileterName) || DeviceName.Contains(fileterName)) ? -1 : 1;
+                iterators[it] = (String.IsNullOrEmpty(filterName) || DeviceName.Contains(filterName)) ? -1 : 1;
                 return it;
             }
         }

@@ -44,7 +44,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient
         /// When true, the caller's callback fires as soon as the response starts its body, not when
         /// the response is complete.
         /// </summary>
-        private bool returnResultAfterHeaderRecived = false;
+        private bool returnResultAfterHeaderReceived = false;
         private bool allowStatusLineOnlyResponse;
         // Used during a send operation (body)
         private long bodyBytesSent;
@@ -227,11 +227,11 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient
 
         public bool ReturnResultAfterHeaderReceived
         {
-            get { return returnResultAfterHeaderRecived; }
+            get { return returnResultAfterHeaderReceived; }
             set 
             {
                 CheckChangesAllowed();
-                returnResultAfterHeaderRecived = value; 
+                returnResultAfterHeaderReceived = value; 
             }
         }
 
@@ -726,7 +726,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient
                     }
                     CallAsyncHandler();
                 }
-                else if (returnResultAfterHeaderRecived && respState == ResponseState.ReceivingBody)
+                else if (returnResultAfterHeaderReceived && respState == ResponseState.ReceivingBody)
                 {
                     CallAsyncHandler();
                 }

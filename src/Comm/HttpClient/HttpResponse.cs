@@ -211,15 +211,15 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient {
                 HandleErrorUnLocked(new ProtocolViolationException("Invalid status line."));
                 return;
             }
-            string tempVersion = line.Substring(0, pos);
-            Version tempVersion2;
-            if (tempVersion == "HTTP/1.0")
-                tempVersion2 = HttpVersion.Version10;
-            else if (tempVersion == "HTTP/1.1")
-                tempVersion2 = HttpVersion.Version11;
+            string versionText = line.Substring(0, pos);
+            Version parsedVersion;
+            if (versionText == "HTTP/1.0")
+                parsedVersion = HttpVersion.Version10;
+            else if (versionText == "HTTP/1.1")
+                parsedVersion = HttpVersion.Version11;
             else {
                 HandleErrorUnLocked(
-                    new ProtocolViolationException("Unsupported version: " + tempVersion));
+                    new ProtocolViolationException("Unsupported version: " + versionText));
                 return;
             }
             line = line.Substring(pos + 1);
@@ -234,7 +234,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient {
             }
             // Fields are assigned only after every check passes, so a rejected line leaves
             // Version, StatusCode and Reason null.
-            version = tempVersion2;
+            version = parsedVersion;
             statusCode = line.Substring(0, pos);
             reason = line.Substring(pos + 1);
 

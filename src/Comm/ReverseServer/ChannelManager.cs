@@ -12,7 +12,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.ReverseServer
 	public class ChannelManager : ALoggable, IChannelManager
 	{
 		public event ChannelChangedHandler ChannelChanged;
-		private readonly Timer secoundTicker;
+		private readonly Timer secondTicker;
 		
 		private IChannelMatcher channelValidator;
 		private IRemoteUnitFactory remoteUnitFactory;
@@ -28,7 +28,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.ReverseServer
 		{
 			// The first tick comes after 1000 ms, then every 1000 ms on a thread-pool thread. The
 			// timer is held in a field so it stays referenced.
-			secoundTicker = new Timer(new TimerCallback(OnTimerTick), null, 1000, 1000);
+			secondTicker = new Timer(new TimerCallback(OnTimerTick), null, 1000, 1000);
 			defaultSettings = new ChannelSettings();
 		}
 

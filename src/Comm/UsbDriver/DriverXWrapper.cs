@@ -189,7 +189,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         private static extern void UsbAssertionFailure(string fileName, int lineNumber);
 
         [DllImport("DXUSB10.dll", EntryPoint = "UsbNewDeviceIterator")]
-        private static extern IntPtr UsbNewDeviceIterator(string fileterName);
+        private static extern IntPtr UsbNewDeviceIterator(string filterName);
 
         [DllImport("DXUSB10.dll", EntryPoint = "UsbGetFirstInterfaceDescriptor")]
         private static extern int UsbGetFirstInterfaceDescriptor(ref ConfigurationDescriptor configDescriptor);
@@ -438,11 +438,11 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         }
 
         /// <summary>
-        /// fileterName is forwarded as spelled, as an ANSI string.
+        /// filterName is forwarded as an ANSI string.
         /// </summary>
-        public System.IntPtr NewDeviceIterator(string fileterName)
+        public System.IntPtr NewDeviceIterator(string filterName)
         {
-            return UsbNewDeviceIterator(fileterName);
+            return UsbNewDeviceIterator(filterName);
         }
 
         public int GetFirstInterfaceDescriptor(ref ConfigurationDescriptor configDescriptor)

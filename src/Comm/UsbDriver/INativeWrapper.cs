@@ -111,7 +111,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
 
         void AssertionFailure(string fileName, int lineNumber);
 
-        IntPtr NewDeviceIterator(string fileterName);
+        IntPtr NewDeviceIterator(string filterName);
 
         int GetFirstInterfaceDescriptor(ref ConfigurationDescriptor configDescriptor);
 

@@ -205,7 +205,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         /// Returns IntPtr.Zero on failure, which NewDeviceIterator turns into UsbDriverException.
         /// </summary>
         [DllImport("SCommUSB.dll", EntryPoint = "UsbNewDeviceIterator")]
-        private static extern IntPtr UsbNewDeviceIterator(string fileterName);
+        private static extern IntPtr UsbNewDeviceIterator(string filterName);
 
         [DllImport("SCommUSB.dll", EntryPoint = "UsbGetFirstInterfaceDescriptor")]
         private static extern int UsbGetFirstInterfaceDescriptor(ref ConfigurationDescriptor configDescriptor);
@@ -591,9 +591,9 @@ namespace ElveRo.CALLAREL.Utils.Comm.UsbDriver
         /// <summary>
         /// <see cref="INativeWrapper.NewDeviceIterator"/>
         /// </summary>
-        public IntPtr NewDeviceIterator(string fileterName)
+        public IntPtr NewDeviceIterator(string filterName)
         {
-            return UsbNewDeviceIterator(fileterName);
+            return UsbNewDeviceIterator(filterName);
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient.PacketStreams
             PacketBasedWebServerStream ps = new PacketBasedWebServerStream(con);
             ServerStream = new AsyncStreamAdapter(ps);
 
-            StateChanged += delegate(IHttpRequest se, RequestState state)
+            StateChanged += delegate(IHttpRequest sender, RequestState state)
             {
                 // Tells the packet stream the request has been fully sent, so it can switch to
                 // reading the reply.

@@ -186,12 +186,12 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient.PacketStreams {
             telegram[3] = (byte) ((dataLen >> 0) & 0xFF);
             telegram[4] = 0x00;
 
-            byte xOrStoreIndex = 0x00;
+            byte checksum = 0x00;
             for (int i = 0; i < dataLen; ++i) {
                 telegram[i + 8] = data[i];
-                xOrStoreIndex ^= data[i];
+                checksum ^= data[i];
             }
-            telegram[5] = xOrStoreIndex;
+            telegram[5] = checksum;
             telegram[6] = 0x00;
             telegram[7] = 0x00;
             Log(LogMessageType.Trace, "xx7Usb: Sending > {0} ", new HexFormater(telegram));
@@ -231,7 +231,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient.PacketStreams {
             dataLen += (readBuf[1] << 16);
             dataLen += (readBuf[2] << 8);
             dataLen += (readBuf[3] << 0);
-            int xorStoreIndex = readBuf[5];
+            int expectedChecksum = readBuf[5];
 
             if ((readBuf.Length - 8) > dataLen) {
                 Log(LogMessageType.Error, "xx7Usb: Receive too much USB data.", new object[0]);
@@ -275,8 +275,8 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient.PacketStreams {
                 bytesReceived += moreData.Length;
             }
 
-            if (xorCheck != xorStoreIndex) {
-                Log(LogMessageType.Error, "xx7Usb: CRC failure. Expected: {0}, is: {1}", xorStoreIndex, xorCheck);
+            if (xorCheck != expectedChecksum) {
+                Log(LogMessageType.Error, "xx7Usb: CRC failure. Expected: {0}, is: {1}", expectedChecksum, xorCheck);
                 throw new CommException("Invalid data recieved, checksum error.", "ReceiveXx7UsbTelegram");
             }
 
