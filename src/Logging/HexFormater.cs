@@ -26,9 +26,8 @@ namespace ElveRo.CALLAREL.Utils.Logging
         {
             // Copies the first size bytes, so later changes to b do not show in the output; size
             // larger than b.Length makes Array.Copy throw.
-            var data = new byte[size];
-            Array.Copy(b, 0, data, 0, size);
-            hexData = data;
+            hexData = new byte[size];
+            Array.Copy(b, 0, hexData, 0, size);
         }
 
         /// <summary>
@@ -39,11 +38,10 @@ namespace ElveRo.CALLAREL.Utils.Logging
         {
             // A null list leaves hexData null, and ToString then returns "null".
             if (b == null) return;
-            var data = new byte[b.Count];
+            hexData = new byte[b.Count];
             // The list items must be bytes, since Array.Copy cannot convert other boxed types into
             // a byte array.
-            Array.Copy(b.ToArray(), 0, data, 0, b.Count);
-            hexData = data;
+            Array.Copy(b.ToArray(), 0, hexData, 0, b.Count);
         }
 
         /// <summary>

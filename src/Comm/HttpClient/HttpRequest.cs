@@ -672,8 +672,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient
             }
             catch (Exception e)
             {
-                Exception outerException = e;
-                exc = outerException;
+                exc = e;
                 this.Log(LogMessageType.Error, "Error in OnEndReceiveData data " + exc);
                 response.HandleEndOfData("Read error");
             }
@@ -966,8 +965,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient
 
         private byte[] GetRequestHeaderBytes()
         {
-            byte[] headerBytes = Headers.ToByteArray();
-            return headerBytes;
+            return Headers.ToByteArray();
         }
 
         #endregion

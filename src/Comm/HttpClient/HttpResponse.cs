@@ -277,9 +277,9 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient {
                         break;
                     }
                     if (state == ResponseState.ReceivingHeader)
-                        headers[lastHeaderFooterName] = headers[lastHeaderFooterName] + " " + line.TrimStart(new char[0]);
+                        headers[lastHeaderFooterName] = headers[lastHeaderFooterName] + " " + line.TrimStart();
                     else
-                        footers[lastHeaderFooterName] = footers[lastHeaderFooterName] + " " + line.TrimStart(new char[0]);
+                        footers[lastHeaderFooterName] = footers[lastHeaderFooterName] + " " + line.TrimStart();
                 } else {
                     int pos = line.IndexOf(':');
                     if (pos <= 0) {
@@ -448,7 +448,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient {
                     reconstructedEncStr = encTrimmed;
                     continue;
                 }
-                reconstructedEncStr = reconstructedEncStr + (", " + encTrimmed);
+                reconstructedEncStr = reconstructedEncStr + ", " + encTrimmed;
             }
             if (reconstructedEncStr == null) headers.Remove("Transfer-Encoding");
             else headers["Transfer-Encoding"] = reconstructedEncStr;
@@ -464,8 +464,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient {
             int pos = FindChar(nextByteToRead, dataBuffer.Length, '\n');
             if (pos == -1) return null;
             else {
-                int lfPos = pos;
-                ++lfPos;
+                int lfPos = pos + 1;
                 if (pos > nextByteToRead && dataBuffer[pos - 1] == (byte)'\r') --pos;
                 // Bytes are decoded with the system default ANSI code page.
                 string s = encoding.GetString(dataBuffer, nextByteToRead, pos - nextByteToRead);

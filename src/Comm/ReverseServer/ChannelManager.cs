@@ -125,7 +125,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.ReverseServer
     
 		public void CloseAll()
 		{			
-			Log(LogMessageType.Trace, "CloseAll called.", new object[0]);
+			Log(LogMessageType.Trace, "CloseAll called.");
 			
 			// Snapshots let the pools change while channels are being closed.
 			foreach(IChannel c in initializingChannels.ToArray())
@@ -309,13 +309,11 @@ namespace ElveRo.CALLAREL.Utils.Comm.ReverseServer
 					return ru;
 			}
 			
-			IRemoteUnit unit;
-			
 			// Without a factory an unmatched channel gets no unit, and the caller closes it.
 			if(remoteUnitFactory == null)
 				return null;
 				
-			unit = remoteUnitFactory.CreateRemoteUnit(channel);
+			IRemoteUnit unit = remoteUnitFactory.CreateRemoteUnit(channel);
 			if(unit != null)
 				remoteUnits.Add(unit);
 			return unit;

@@ -70,8 +70,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.ReverseServer
                 {
                     // A snapshot array is iterated so the pool can change while settings are being
                     // applied.
-                    var array = allChannelPool.ToArray();
-                    foreach (IChannel channel in array)
+                    foreach (IChannel channel in allChannelPool.ToArray())
                     {
                         // Channels without their own settings keep whatever they already had when
                         // the flag is switched on.
@@ -269,8 +268,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.ReverseServer
 
         private void ApplySettingsToAllChannels(ChannelSettings settings)
         {
-            var array = allChannelPool.ToArray();
-            foreach (IChannel channel in array)
+            foreach (IChannel channel in allChannelPool.ToArray())
             {
                 // Channels keeping their own provided settings are skipped while that option is
                 // on.
@@ -282,8 +280,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.ReverseServer
         public void CloseAll()
         {
             // A snapshot is closed so pool changes caused by closing do not disturb the loop.
-            IChannel[] array = allChannelPool.ToArray();
-            foreach (IChannel channel in array)
+            foreach (IChannel channel in allChannelPool.ToArray())
                 channel.Close();
         }
 

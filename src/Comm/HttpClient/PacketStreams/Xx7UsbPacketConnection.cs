@@ -42,7 +42,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient.PacketStreams {
             device = dev;
             try { dev.SelectSimpleConfiguration(0, 0, 0); } catch {
                 Thread.Sleep(200);
-                Log(LogMessageType.Warning, "xx7Usb: SelectSimpleConfiguration failed.", new object[0]);
+                Log(LogMessageType.Warning, "xx7Usb: SelectSimpleConfiguration failed.");
             }
         }
 
@@ -53,7 +53,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient.PacketStreams {
                 device.Delete();
                 device = null;
             }
-            Log(LogMessageType.Trace, "xx7Usb: Device deleted", new object[0]);
+            Log(LogMessageType.Trace, "xx7Usb: Device deleted");
         }
 
         #region implementation of IPacketStream
@@ -104,7 +104,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient.PacketStreams {
         }
 
         public void SendAbort() {
-            Log(LogMessageType.Trace, "xx7Usb: Aborting request", new object[0]);
+            Log(LogMessageType.Trace, "xx7Usb: Aborting request");
             Thread.Sleep(ABORT_TIMEOUT);
         }
 
@@ -148,12 +148,12 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient.PacketStreams {
 
         #region Ok packaging
         private void SendOk( Device dev ) {
-            Log(LogMessageType.Trace, "xx7Usb: Sending DK OK", new object[0]);
+            Log(LogMessageType.Trace, "xx7Usb: Sending DK OK");
             SendXx7UsbTelegram( DK_OK, dev); 
         }
 
         private void ReceiveOk( Device dev ) {
-            Log(LogMessageType.Trace, "xx7Usb: Trying to receive DK OK", new object[0]);
+            Log(LogMessageType.Trace, "xx7Usb: Trying to receive DK OK");
             byte[] result = ReceiveXx7UsbTelegram(dev);
             if (result.Length!=DK_OK.Length) { 
                 Log(LogMessageType.Error, "xx7Usb: Expected DK OK but got: {0} ", new HexFormater(result));
@@ -165,7 +165,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient.PacketStreams {
                     throw new CommException("Expected OK but received something else.", "ReceiveOk");
                 }
             }
-            Log(LogMessageType.Trace, "xx7Usb: Received DK OK", new object[0]);
+            Log(LogMessageType.Trace, "xx7Usb: Received DK OK");
         }
         #endregion OK helpers
 
@@ -222,7 +222,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient.PacketStreams {
 
             // Anything shorter than the 8-byte telegram header cannot be parsed.
             if (readBuf.Length < 8) {
-                Log(LogMessageType.Error, "xx7Usb: Receive too little USB data.", new object[0]);
+                Log(LogMessageType.Error, "xx7Usb: Receive too little USB data.");
                 throw new CommException("Received too little USB data.", "ReceiveXx7UsbTelegram");
             }
 
@@ -234,7 +234,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient.PacketStreams {
             int expectedChecksum = readBuf[5];
 
             if ((readBuf.Length - 8) > dataLen) {
-                Log(LogMessageType.Error, "xx7Usb: Receive too much USB data.", new object[0]);
+                Log(LogMessageType.Error, "xx7Usb: Receive too much USB data.");
                 throw new CommException("Received too much USB data.", "ReceiveXx7UsbTelegram");
             }
 
