@@ -294,7 +294,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient
                 }
                 else
                 {
-                    // Verity Content-Length integrity
+                    // Verify Content-Length integrity
                     if (contentLength > body.Length - body.Position)
                         throw new ProtocolViolationException("Content-Length header bigger than available body data.");
                 }
@@ -683,7 +683,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient
             {
                 if (bytesRead == 0)
                 {
-                    // Received 0 bytes: End of sata !
+                    // Received 0 bytes: end of data.
                     response.HandleEndOfData("Closed");
                 }
                 else
@@ -933,7 +933,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient
         }
 
         /// <summary>
-        /// Checks if changes of the request paraemters are allowed at the current time.
+        /// Checks if changes of the request parameters are allowed at the current time.
         /// </summary>
         /// <exception cref="InvalidOperationException">Operation not allowed in current state</exception>
         private void CheckChangesAllowed()

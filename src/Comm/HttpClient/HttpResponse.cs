@@ -334,7 +334,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient {
             Data of as many bytes as indicated by the size (can be 0).
             CRLF (End of data line)
         The last chunk is followed by zero or more footers. The list of footers is terminated by a blank line.
-        The Trailer: header indicates a comma separated list of headers included in the footers. No header name must be inininlistd
+        The Trailer: header indicates a comma separated list of headers included in the footers. No header name must be listed
         in Transfer-Encoding.
         */
 
@@ -402,8 +402,8 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient {
 
         /*
         Tries to grab Content-length and Transfer-Encoding headers from the response.
-        Returns true if everything wemt well.
-        And false (and sets State = Error) if some error (such as a malformed header) occured
+        Returns true if everything went well.
+        And false (and sets State = Error) if some error (such as a malformed header) occurred
         */
 
         private bool GetContentLengthFromHeader() {
@@ -466,7 +466,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient {
             else {
                 int lfPos = pos + 1;
                 if (pos > nextByteToRead && dataBuffer[pos - 1] == (byte)'\r') --pos;
-                // Bytes are decoded with the system default ANSI code page.
+                // Bytes are decoded with Encoding.Default.
                 string s = encoding.GetString(dataBuffer, nextByteToRead, pos - nextByteToRead);
                 nextByteToRead = lfPos;
                 return s;

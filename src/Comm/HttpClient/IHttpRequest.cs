@@ -46,17 +46,17 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient
         RequestState State { get; }
 
         /// <summary>
-        /// The request timeout value, in milliseconds. A value of Timeout.Infinite indicates infinite timeout.
+        /// The request timeout value, in milliseconds. Zero, the default, disables it.
         /// </summary>
         int Timeout { get; set; }
 
         /// <summary>
-        /// Represents the timeout value, in milliseconds, to use when sending a request. Default value is 300,000. Set this in the next request class.
+        /// Represents the timeout value, in milliseconds, to use when sending a request. Zero, the default, disables it.
         /// </summary>
         int SendTimeout { get; set; }
 
         /// <summary>
-        /// Represents the timeout value, in milliseconds, to use when receiving a response to a request. Default value is 300,000. Set this in the next response class.
+        /// Represents the timeout value, in milliseconds, to use when receiving a response to a request. Zero, the default, disables it.
         /// </summary>
         int ReceiveTimeout { get; set; }
 
@@ -103,7 +103,8 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient
         bool AllowStatusLineOnlyResponse { get; set; }
 
         /// <summary>
-        /// Remove or replace single LF characters with CR/LF pairs.
+        /// Fills in Host for HTTP/1.1 and Content-Length from the body, and checks a given Content-Length
+        /// against the body.
         /// </summary>
         void SanitizeHeaders();
 

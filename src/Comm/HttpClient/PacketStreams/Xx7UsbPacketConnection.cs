@@ -56,7 +56,7 @@ namespace ElveRo.CALLAREL.Utils.Comm.HttpClient.PacketStreams {
             Log(LogMessageType.Trace, "xx7Usb: Device deleted");
         }
 
-        #region implementation of IPacketStream
+        #region implementation of IPacketConnection
 
         public int MaxPacketSize { get { return MAX_DATA_PACKET; } }
 
